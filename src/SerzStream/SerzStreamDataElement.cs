@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+
+namespace SerzTools.SerzStream
+{
+	public class SerzStreamDataElement : SerzStreamElementBase
+	{
+		int nameStringIndex;
+		int dataStringIndex;
+		uint data;
+
+		public int NameStringIndex{get{return nameStringIndex;}set{nameStringIndex=value;}}
+		public int DataStringIndex{get{return dataStringIndex;}set{dataStringIndex=value;}}
+		public uint Data{get{return data;}set{data=value;}}
+
+
+		public string Name {get{if(nameStringIndex > -1){return ParentStream.cDeltaStrings[nameStringIndex];}else{return "BASE";}}}
+		public string Type {get{if(dataStringIndex > -1){return ParentStream.cDeltaStrings[dataStringIndex];}else{return "NONE";}}}
+
+		public SerzStreamDataElement(SerzStreamContainerElement parent, int nameStringIndex, int typeStringIndex, uint data)
+		{
+			this.ParentStream = parent.ParentStream;
+			this.Parent = parent;
+			this.nameStringIndex = nameStringIndex;
+			this.dataStringIndex = typeStringIndex;
+			this.data = data;
+		}
+		
+		public override string GetXMLData()
+		{
+			string xml="";
+			for(int j=0;j<Level;j++)
+			{
+				xml +="    ";
+			}
+			xml += "<" + ParentStream.cDeltaStrings[nameStringIndex] + " d:Type=\"" + ParentStream.cDeltaStrings[dataStringIndex] + "\">";
+			switch(ParentStream.cDeltaStrings[dataStringIndex].ToLower())
+			{
+				case "cdeltastring":
+					xml += ParentStream.cDeltaStrings[(int)data];
+					break;
+				case "suint32":
+				case "suint16":
+				case "bool":
+					xml += data.ToString();
+					break;
+			}
+			xml += "</" + ParentStream.cDeltaStrings[nameStringIndex] + ">" + Environment.NewLine;
+			return xml; 
+		}
+
+		public override void SaveData(ref BinaryWriter bw, List<int> usedStringIndexes, List<int> usedElementIndexes)
+		{
+			List<string> binElements = ParentStream.binElements;
+			int index = binElements.IndexOf(((byte)SerzStreamElementType.DataElement).ToString() + ':' + nameStringIndex.ToString() + ':' + dataStringIndex.ToString());
+			if(usedElementIndexes.Contains(index))
+			{
+				bw.Write((byte)index);
+			}
+			else
+			{
+				bw.Write((byte)0xFF);
+				bw.Write((byte)(byte)SerzStreamElementType.DataElement);
+				WriteString(ref bw, usedStringIndexes, nameStringIndex);
+				WriteString(ref bw, usedStringIndexes, dataStringIndex);
+				usedElementIndexes.Add(index);
+			}
+			switch(ParentStream.cDeltaStrings[dataStringIndex].ToLower())
+			{
+				case "cdeltastring":
+					WriteString(ref bw, usedStringIndexes, (int)data);
+					break;
+				case "suint32":
+					bw.Write(data);
+					break;
+				case "suint16":
+						bw.Write((ushort)data);
+					break;
+				case "bool":
+					bw.Write((byte)data);
+					break;
+			}
+		}
+	}
+}

@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using SerzTools.SerzStream;
+using Xunit;
+
+namespace SerzTools.Tests
+{
+	public class SerzDataTests
+	{
+		/// <summary>
+		/// Nested containers, the four data types, a nil, a 0x43 element and blobs.
+		/// </summary>
+		internal static SerzFile Blueprint()
+		{
+			return new SerzFile()
+				.Open("cBlueprint", 0, 8)
+				.Open("Item", 101, 1).Data("Val", "sUInt32", 7u).Close("Item")
+				.Data("Flag", "bool", true)
+				.Data("Label", "cDeltaString", "hello")
+				.Data("Count", "sUInt16", (ushort)513)
+				.Nil()
+				.Unk43(1, 2, 3, 4, 5)
+				.Blob(0x0A, 0xFF).Blob(1, 2, 3, 4, 5, 6, 7, 8, 9, 10)
+				.Close("cBlueprint");
+		}
+
+		static readonly string BlueprintXml = string.Join(Environment.NewLine,
+			"<?xml version=\"1.0\" encoding=\"utf-8\"?>",
+			"<cBlueprint xmlns:d=\"http://www.kuju.com/TnT/2003/Delta\" d:version=\"1.0\">",
+			"    <Item d:id=\"101\">",
+			"        <Val d:Type=\"sUInt32\">7</Val>",
+			"    </Item>",
+			"    <Flag d:Type=\"bool\">1</Flag>",
+			"    <Label d:Type=\"cDeltaString\">hello</Label>",
+			"    <Count d:Type=\"sUInt16\">513</Count>",
+			"    <d:nil/>",
+			"    <d:blob d:size=\"2\">0AFF</d:blob>",
+			"    <d:blob d:size=\"10\">0102030405060708 090A</d:blob>",
+			"</cBlueprint>",
+			"");
+
+		[Fact]
+		public void OpenFileGivesXml()
+		{
+			string path = Blueprint().Save();
+			SerzData sd = new SerzData(new FileStream(path, FileMode.Open, FileAccess.Read));
+			Assert.Equal(BlueprintXml, sd.ToString());
+		}
+
+		[Fact]
+		public void SaveFileWritesTheSameBytes()
+		{
+			byte[] input = Blueprint().Bytes;
+			string path = Path.GetTempFileName(), saved = Path.GetTempFileName();
+			File.WriteAllBytes(path, input);
+			SerzData sd = new SerzData();
+			sd.OpenFile(path);
+			sd.SaveFile(saved);
+			Assert.Equal(input, File.ReadAllBytes(saved));
+		}
+
+		[Fact]
+		public void ViewerShowsTheXml()
+		{
+			// testDisplayXML opens this fixed path: on Linux, one file name in the current directory.
+			const string viewerFile = @"D:\Documents And Settings\User\My Documents\User Files\Class 43\hst_pw_2.bin";
+			File.WriteAllBytes(viewerFile, Blueprint().Bytes);
+			string shown = null;
+			Timer timer = new Timer { Interval = 100 };
+			timer.Tick += delegate
+			{
+				Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "xmlViewerTest");
+				if(form != null)
+				{
+					timer.Stop();
+					shown = form.Controls.OfType<RichTextBox>().Single().Text;
+					form.Close();
+				}
+			};
+			timer.Start();
+			SerzData sd = new SerzData();
+			try
+			{
+				sd.testDisplayXML();
+			}
+			finally
+			{
+				timer.Dispose();
+				File.Delete(viewerFile);
+			}
+			Assert.Equal(sd.ToString(), shown);
+		}
+
+		[Fact]
+		public void OpenFileRefusesAFileWithoutTheMagic()
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllBytes(path, new byte[] { 1, 2, 3, 4, 0, 0, 1, 0, 0xFF, 0x4E });
+			Exception e = Assert.Throws<Exception>(() => new SerzData().OpenFile(path));
+			Assert.Equal("File format appears to be incorrect", e.Message);
+		}
+
+		[Fact]
+		public void OpenFileThrowsOnAnUnknownElementType()
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllBytes(path, new SerzFile().Bytes.Concat(new byte[] { 0xFF, 0x99 }).ToArray());
+			Exception e = Assert.Throws<UnknownElementException>(() => new SerzData().OpenFile(path));
+			Assert.StartsWith("Unknown element of type 153 found.", e.Message);
+		}
+	}
+}

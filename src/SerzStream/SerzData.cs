@@ -180,7 +180,7 @@ namespace SerzTools.SerzStream
 							{
 								SerzStreamUnk43Element se = new SerzStreamUnk43Element(curParent);
 								se.Level = level;
-								br.BaseStream.Position += 5;
+								se.Data = br.ReadBytes(5);
 							}
 							break;
 						case SerzStreamElementType.DNil:
@@ -202,7 +202,6 @@ namespace SerzTools.SerzStream
 							break;
 						case SerzStreamElementType.CloseElement:
 							{
-								addContainerElementToList(bt,(short)curParent.NameStringIndex);
 								curParent = curParent.Parent;
 								level--;
 

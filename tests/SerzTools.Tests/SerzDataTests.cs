@@ -10,18 +10,20 @@ namespace SerzTools.Tests
 	public class SerzDataTests
 	{
 		/// <summary>
-		/// Nested containers, the four data types, a nil, a 0x43 element and blobs.
+		/// Nested containers, a repeated container, an element defined and then repeated, the four
+		/// data types, nils, 0x43 elements and blobs.
 		/// </summary>
 		internal static SerzFile Blueprint()
 		{
 			return new SerzFile()
-				.Open("cBlueprint", 0, 8)
+				.Open("cBlueprint", 0, 12)
 				.Open("Item", 101, 1).Data("Val", "sUInt32", 7u).Close("Item")
-				.Data("Flag", "bool", true)
+				.Open("Item", 102, 1).Data("Val", "sUInt32", 14u).Close("Item")
+				.Data("Flag", "bool", true).Data("Flag", "bool", false)
 				.Data("Label", "cDeltaString", "hello")
 				.Data("Count", "sUInt16", (ushort)513)
-				.Nil()
-				.Unk43(1, 2, 3, 4, 5)
+				.Nil().Nil()
+				.Unk43(1, 2, 3, 4, 5).Unk43(6, 7, 8, 9, 10)
 				.Blob(0x0A, 0xFF).Blob(1, 2, 3, 4, 5, 6, 7, 8, 9, 10)
 				.Close("cBlueprint");
 		}
@@ -32,9 +34,14 @@ namespace SerzTools.Tests
 			"    <Item d:id=\"101\">",
 			"        <Val d:Type=\"sUInt32\">7</Val>",
 			"    </Item>",
+			"    <Item d:id=\"102\">",
+			"        <Val d:Type=\"sUInt32\">14</Val>",
+			"    </Item>",
 			"    <Flag d:Type=\"bool\">1</Flag>",
+			"    <Flag d:Type=\"bool\">0</Flag>",
 			"    <Label d:Type=\"cDeltaString\">hello</Label>",
 			"    <Count d:Type=\"sUInt16\">513</Count>",
+			"    <d:nil/>",
 			"    <d:nil/>",
 			"    <d:blob d:size=\"2\">0AFF</d:blob>",
 			"    <d:blob d:size=\"10\">0102030405060708 090A</d:blob>",

@@ -154,6 +154,18 @@ namespace SerzTools
 
 		private void WriteTGA(BinaryWriter bw, DDSMipMap mipMap)
 		{
+			bw.Write((byte)0);	//no image id
+			bw.Write((byte)0);	//no colour map
+			bw.Write((byte)2);	//uncompressed true colour
+			bw.Write(new byte[5]);	//empty colour map spec
+			bw.Write((ushort)0);	//x origin
+			bw.Write((ushort)0);	//y origin
+			bw.Write(mipMap.Width);
+			bw.Write(mipMap.Height);
+			bw.Write((byte)32);
+			bw.Write((byte)(mipMap.HasAlpha ? 0x28 : 0x20));	//rows from the top, and 8 alpha bits where the level has them
+			//B, G, R, A, as for GetImage
+			bw.Write(CreateBitmapStream(mipMap));
 		}
 
 		private bool ImportDDS(BinaryReader br, DDSMipMap[] dDSMipMaps)

@@ -74,6 +74,22 @@ namespace SerzTools.Tests
 		}
 
 		[Fact]
+		public void ExportImageWritesTga()
+		{
+			string path = Path.GetTempFileName() + ".tga";
+			Load(Dxt1()).ExportImage(path);
+			byte[] tga = File.ReadAllBytes(path);
+			Assert.Equal(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 8, 0, 4, 0, 32, 0x20 }, tga.Take(18));
+			Assert.Equal(18 + 8 * 4 * 4, tga.Length);
+			Assert.Equal(new byte[] { 255, 0, 0, 255 }, tga.Skip(18 + 4 * 4).Take(4));
+
+			Load(SerzFile.Texture("HC_IMAGE_FORMAT_COLA8888", (2, 2, Cola2x2))).ExportImage(path);
+			tga = File.ReadAllBytes(path);
+			Assert.Equal(new byte[] { 2, 0, 2, 0, 32, 0x28 }, tga.Skip(12).Take(6));
+			Assert.Equal(Cola2x2, tga.Skip(18));
+		}
+
+		[Fact]
 		public void ImportImageReplacesTheTexture()
 		{
 			SerzData sd;

@@ -265,8 +265,6 @@ namespace SerzTools
 			br.BaseStream.Seek(16,SeekOrigin.Current);
 
 			//We have passed all the checks! Now write data
-			ddsMipMaps = new List<DDSMipMap>();
-
 			SerzStreamContainerElement sce = sd.GetContainer(@"cHcTextureGroup\Texture\cHcTexture");
 			if(sce==null)
 			{

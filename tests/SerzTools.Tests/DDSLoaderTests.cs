@@ -104,6 +104,10 @@ namespace SerzTools.Tests
 			File.WriteAllBytes(dds, file);
 
 			loader.ImportImage(dds);
+			Assert.Equal(2, loader.DDSMipMaps.Count);
+			Assert.Equal(Color.FromArgb(8, 7, 6, 5), loader.GetImage(0, true).Bitmap.GetPixel(1, 0));
+			loader.ExportImage(dds);
+			Assert.Equal(level0, File.ReadAllBytes(dds).Skip(128).Take(64));
 
 			string saved = Path.GetTempFileName();
 			sd.SaveFile(saved);

@@ -75,159 +75,165 @@ namespace SerzTools.SerzStream
 		/// <param name="s"></param>
 		public void OpenFile(FileStream s)
 		{
-			BinaryReader br = new BinaryReader(s);
-			UInt32 magic=br.ReadUInt32();
-			int level=0;
-			if(magic != 0x5A524553)//This is the magic uint which all serz files start with
+			try
 			{
-				throw new Exception("File format appears to be incorrect");
+				BinaryReader br = new BinaryReader(s);
+				UInt32 magic=br.ReadUInt32();
+				int level=0;
+				if(magic != 0x5A524553)//This is the magic uint which all serz files start with
+				{
+					throw new Exception("File format appears to be incorrect");
+				}
+				br.BaseStream.Position += 4;
+
+				/*
+				 * The file is read as a stream
+				 * It scans for opcodes and flags that tell it what type of object is next
+				 * each object then sets stuff up in another object, which in turn sets up the rest of the data
+				*/
+				SerzStreamContainerElement curParent;
+				baseElement = curParent = new SerzStreamContainerElement(null, -1, -1);
+				baseElement.ParentStream = this;
+				baseElement.Level = level;
+
+				while(true)
+				{
+					byte bt =br.ReadByte();
+					if(bt==0xFF)//A new element definition follows, the next opcode tells us its type
+					{
+						bt =br.ReadByte();
+						switch(bt)
+						{
+							case (byte)SerzStreamElementType.DBlob:
+								{
+									int count = br.ReadInt32();
+									byte[] databytes = br.ReadBytes(count);
+									addDBlobElementToList();
+									SerzStreamDBlobElement se = new SerzStreamDBlobElement(curParent,ref databytes);
+									se.Level = level;
+								}
+								break;
+							case (byte)SerzStreamElementType.unk43:
+								{
+									SerzStreamUnk43Element se = new SerzStreamUnk43Element(curParent);
+									se.Level = level;
+									addUnk43ElementToList();
+									se.Data = br.ReadBytes(5);
+								}							
+								break;
+							case (byte)SerzStreamElementType.DNil:
+								{
+									SerzStreamDNilElement se = new SerzStreamDNilElement(curParent);
+									se.Level = level;
+									addDNilElementToList();
+								}
+								break;
+							case (byte)SerzStreamElementType.OpenElement:
+								{
+									int flag=0;
+									int nameStringIndex=addStringToList(ref br);
+									addContainerElementToList(bt,(short)nameStringIndex);
+									flag = br.ReadInt32();
+									br.ReadInt32();
+									SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,nameStringIndex,flag);//We have an opening container element, create an object and make child elements
+									curParent = tmp;
+									curParent.Level = level;
+									level++;
+
+								}
+								break;
+							case (byte)SerzStreamElementType.CloseElement:
+								{
+									addContainerElementToList(bt,(short)curParent.NameStringIndex);
+									curParent = curParent.Parent;
+	                                br.ReadInt16();
+									level--;
+								}
+								break;
+							case (byte)SerzStreamElementType.DataElement:
+								{
+									int nameStringIndex = addStringToList(ref br);
+									int typeStringIndex = addStringToList(ref br);
+									uint elementdata = getElementData(ref br,typeStringIndex);
+									SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
+									tmp.Level = level;
+									addDataElementToList(bt,(short)nameStringIndex,(short)typeStringIndex);
+								}
+								break;
+							default:
+								throw new UnknownElementException(bt);
+						}
+					}
+					else
+					{
+
+						string[] elements = binElements[bt].Split(':');
+						switch((SerzStreamElementType)Convert.ToByte(elements[0]))
+						{
+							case SerzStreamElementType.DBlob:
+								{
+									int count = br.ReadInt32();
+									byte[] databytes = br.ReadBytes(count);
+									SerzStreamDBlobElement se = new SerzStreamDBlobElement(curParent,ref databytes);
+									se.Level = level;
+								}
+								break;
+							case SerzStreamElementType.unk43:
+								{
+									SerzStreamUnk43Element se = new SerzStreamUnk43Element(curParent);
+									se.Level = level;
+									se.Data = br.ReadBytes(5);
+								}
+								break;
+							case SerzStreamElementType.DNil:
+								{
+									SerzStreamDNilElement se = new SerzStreamDNilElement(curParent);
+									se.Level = level;
+								}
+								break;
+							case SerzStreamElementType.OpenElement:
+								{
+									int flag=0;
+									flag =br.ReadInt32();
+									br.ReadInt32();
+									SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),flag);//We have an opening container element, create an object and make child elements
+									curParent = tmp;
+									curParent.Level = level;
+									level++;
+								}
+								break;
+							case SerzStreamElementType.CloseElement:
+								{
+									curParent = curParent.Parent;
+									level--;
+
+								}
+								break;
+							case SerzStreamElementType.DataElement:
+								{
+									int nameStringIndex = Convert.ToInt16(elements[1]);
+									int typeStringIndex = Convert.ToInt16(elements[2]);
+									uint elementdata = getElementData(ref br,typeStringIndex);
+									SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
+									tmp.Level = level;
+								}
+								break;
+							default:
+								throw new UnknownElementException(bt);
+						}
+					}
+
+					if(br.BaseStream.Position==br.BaseStream.Length)
+					{
+						break;
+					}
+
+				}
 			}
-			br.BaseStream.Position += 4;
-
-			/*
-			 * The file is read as a stream
-			 * It scans for opcodes and flags that tell it what type of object is next
-			 * each object then sets stuff up in another object, which in turn sets up the rest of the data
-			*/
-			SerzStreamContainerElement curParent;
-			baseElement = curParent = new SerzStreamContainerElement(null, -1, -1);
-			baseElement.ParentStream = this;
-			baseElement.Level = level;
-
-			while(true)
+			finally
 			{
-				byte bt =br.ReadByte();
-				if(bt==0xFF)//A new element definition follows, the next opcode tells us its type
-				{
-					bt =br.ReadByte();
-					switch(bt)
-					{
-						case (byte)SerzStreamElementType.DBlob:
-							{
-								int count = br.ReadInt32();
-								byte[] databytes = br.ReadBytes(count);
-								addDBlobElementToList();
-								SerzStreamDBlobElement se = new SerzStreamDBlobElement(curParent,ref databytes);
-								se.Level = level;
-							}
-							break;
-						case (byte)SerzStreamElementType.unk43:
-							{
-								SerzStreamUnk43Element se = new SerzStreamUnk43Element(curParent);
-								se.Level = level;
-								addUnk43ElementToList();
-								se.Data = br.ReadBytes(5);
-							}							
-							break;
-						case (byte)SerzStreamElementType.DNil:
-							{
-								SerzStreamDNilElement se = new SerzStreamDNilElement(curParent);
-								se.Level = level;
-								addDNilElementToList();
-							}
-							break;
-						case (byte)SerzStreamElementType.OpenElement:
-							{
-								int flag=0;
-								int nameStringIndex=addStringToList(ref br);
-								addContainerElementToList(bt,(short)nameStringIndex);
-								flag = br.ReadInt32();
-								br.ReadInt32();
-								SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,nameStringIndex,flag);//We have an opening container element, create an object and make child elements
-								curParent = tmp;
-								curParent.Level = level;
-								level++;
-
-							}
-							break;
-						case (byte)SerzStreamElementType.CloseElement:
-							{
-								addContainerElementToList(bt,(short)curParent.NameStringIndex);
-								curParent = curParent.Parent;
-                                br.ReadInt16();
-								level--;
-							}
-							break;
-						case (byte)SerzStreamElementType.DataElement:
-							{
-								int nameStringIndex = addStringToList(ref br);
-								int typeStringIndex = addStringToList(ref br);
-								uint elementdata = getElementData(ref br,typeStringIndex);
-								SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
-								tmp.Level = level;
-								addDataElementToList(bt,(short)nameStringIndex,(short)typeStringIndex);
-							}
-							break;
-						default:
-							throw new UnknownElementException(bt);
-					}
-				}
-				else
-				{
-
-					string[] elements = binElements[bt].Split(':');
-					switch((SerzStreamElementType)Convert.ToByte(elements[0]))
-					{
-						case SerzStreamElementType.DBlob:
-							{
-								int count = br.ReadInt32();
-								byte[] databytes = br.ReadBytes(count);
-								SerzStreamDBlobElement se = new SerzStreamDBlobElement(curParent,ref databytes);
-								se.Level = level;
-							}
-							break;
-						case SerzStreamElementType.unk43:
-							{
-								SerzStreamUnk43Element se = new SerzStreamUnk43Element(curParent);
-								se.Level = level;
-								se.Data = br.ReadBytes(5);
-							}
-							break;
-						case SerzStreamElementType.DNil:
-							{
-								SerzStreamDNilElement se = new SerzStreamDNilElement(curParent);
-								se.Level = level;
-							}
-							break;
-						case SerzStreamElementType.OpenElement:
-							{
-								int flag=0;
-								flag =br.ReadInt32();
-								br.ReadInt32();
-								SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),flag);//We have an opening container element, create an object and make child elements
-								curParent = tmp;
-								curParent.Level = level;
-								level++;
-							}
-							break;
-						case SerzStreamElementType.CloseElement:
-							{
-								curParent = curParent.Parent;
-								level--;
-
-							}
-							break;
-						case SerzStreamElementType.DataElement:
-							{
-								int nameStringIndex = Convert.ToInt16(elements[1]);
-								int typeStringIndex = Convert.ToInt16(elements[2]);
-								uint elementdata = getElementData(ref br,typeStringIndex);
-								SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
-								tmp.Level = level;
-							}
-							break;
-						default:
-							throw new UnknownElementException(bt);
-					}
-				}
-
-				if(br.BaseStream.Position==br.BaseStream.Length)
-				{
-					break;
-				}
-
+				s.Close();
 			}
-			s.Close();
 		}
 		/// <summary>
 		/// Get the element data based on the type
@@ -251,6 +257,18 @@ namespace SerzTools.SerzStream
 				elementdata=(uint)br.ReadUInt16();
 			}
 			else if(cDeltaStrings[de_typeIndex]=="bool")
+			{
+				elementdata=(uint)br.ReadByte();
+			}
+			else if(cDeltaStrings[de_typeIndex]=="sInt32" || cDeltaStrings[de_typeIndex]=="sFloat32")
+			{
+				elementdata=(uint)br.ReadUInt32();
+			}
+			else if(cDeltaStrings[de_typeIndex]=="sInt16")
+			{
+				elementdata=(uint)br.ReadUInt16();
+			}
+			else if(cDeltaStrings[de_typeIndex]=="sUInt8" || cDeltaStrings[de_typeIndex]=="sInt8")
 			{
 				elementdata=(uint)br.ReadByte();
 			}

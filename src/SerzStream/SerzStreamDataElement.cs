@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SerzTools.SerzStream
 {
@@ -34,19 +35,32 @@ namespace SerzTools.SerzStream
 			{
 				xml +="    ";
 			}
-			xml += "<" + ParentStream.cDeltaStrings[nameStringIndex] + " d:Type=\"" + ParentStream.cDeltaStrings[dataStringIndex] + "\">";
+			xml += "<" + Name + " d:Type=\"" + ParentStream.cDeltaStrings[dataStringIndex] + "\">";
 			switch(ParentStream.cDeltaStrings[dataStringIndex].ToLower())
 			{
 				case "cdeltastring":
-					xml += ParentStream.cDeltaStrings[(int)data];
+					xml += ParentStream.cDeltaStrings[(int)data].Replace("&","&amp;").Replace("<","&lt;");
 					break;
 				case "suint32":
 				case "suint16":
+				case "suint8":
 				case "bool":
 					xml += data.ToString();
 					break;
+				case "sint32":
+					xml += ((int)data).ToString();
+					break;
+				case "sint16":
+					xml += ((short)data).ToString();
+					break;
+				case "sint8":
+					xml += ((sbyte)data).ToString();
+					break;
+				case "sfloat32":
+					xml += BitConverter.ToSingle(BitConverter.GetBytes(data),0).ToString(CultureInfo.InvariantCulture);
+					break;
 			}
-			xml += "</" + ParentStream.cDeltaStrings[nameStringIndex] + ">" + Environment.NewLine;
+			xml += "</" + Name + ">" + Environment.NewLine;
 			return xml; 
 		}
 
@@ -72,12 +86,17 @@ namespace SerzTools.SerzStream
 					WriteString(ref bw, usedStringIndexes, (int)data);
 					break;
 				case "suint32":
+				case "sint32":
+				case "sfloat32":
 					bw.Write(data);
 					break;
 				case "suint16":
+				case "sint16":
 						bw.Write((ushort)data);
 					break;
 				case "bool":
+				case "suint8":
+				case "sint8":
 					bw.Write((byte)data);
 					break;
 			}

@@ -10,18 +10,20 @@ namespace SerzTools.Tests
 	public class SerzDataTests
 	{
 		/// <summary>
-		/// Nested containers, a repeated container, an element defined and then repeated, the four
-		/// data types, nils, 0x43 elements and blobs.
+		/// Nested containers, a repeated container, an element defined and then repeated, the data
+		/// types, a string that XML must escape, nils, 0x43 elements and blobs.
 		/// </summary>
 		internal static SerzFile Blueprint()
 		{
 			return new SerzFile()
-				.Open("cBlueprint", 0, 12)
+				.Open("cBlueprint", 0, 16)
 				.Open("Item", 101, 1).Data("Val", "sUInt32", 7u).Close("Item")
 				.Open("Item", 102, 1).Data("Val", "sUInt32", 14u).Close("Item")
 				.Data("Flag", "bool", true).Data("Flag", "bool", false)
-				.Data("Label", "cDeltaString", "hello")
+				.Data("Label", "cDeltaString", "a < b & c")
 				.Data("Count", "sUInt16", (ushort)513)
+				.Data("Speed", "sFloat32", 1.5f).Data("Offset", "sInt32", -3)
+				.Data("Step", "sInt16", (short)-2).Data("Tilt", "sInt8", (sbyte)-1)
 				.Nil().Nil()
 				.Unk43(1, 2, 3, 4, 5).Unk43(6, 7, 8, 9, 10)
 				.Blob(0x0A, 0xFF).Blob(1, 2, 3, 4, 5, 6, 7, 8, 9, 10)
@@ -39,8 +41,12 @@ namespace SerzTools.Tests
 			"    </Item>",
 			"    <Flag d:Type=\"bool\">1</Flag>",
 			"    <Flag d:Type=\"bool\">0</Flag>",
-			"    <Label d:Type=\"cDeltaString\">hello</Label>",
+			"    <Label d:Type=\"cDeltaString\">a &lt; b &amp; c</Label>",
 			"    <Count d:Type=\"sUInt16\">513</Count>",
+			"    <Speed d:Type=\"sFloat32\">1.5</Speed>",
+			"    <Offset d:Type=\"sInt32\">-3</Offset>",
+			"    <Step d:Type=\"sInt16\">-2</Step>",
+			"    <Tilt d:Type=\"sInt8\">-1</Tilt>",
 			"    <d:nil/>",
 			"    <d:nil/>",
 			"    <d:blob d:size=\"2\">0AFF</d:blob>",
@@ -54,6 +60,10 @@ namespace SerzTools.Tests
 			string path = Blueprint().Save();
 			SerzData sd = new SerzData(new FileStream(path, FileMode.Open, FileAccess.Read));
 			Assert.Equal(BlueprintXml, sd.ToString());
+
+			// A data element without a name shows as BASE; string 3 is sUInt32.
+			SerzStreamContainerElement root = new SerzStreamContainerElement(null, -1, -1) { ParentStream = sd };
+			Assert.Equal("<BASE d:Type=\"sUInt32\">7</BASE>" + Environment.NewLine, new SerzStreamDataElement(root, -1, 3, 7).GetXMLData());
 		}
 
 		[Fact]

@@ -88,6 +88,14 @@ namespace SerzTools.Tests
 				w.Write((uint)value);
 			else if(value is ushort)
 				w.Write((ushort)value);
+			else if(value is float)
+				w.Write((float)value);
+			else if(value is int)
+				w.Write((int)value);
+			else if(value is short)
+				w.Write((short)value);
+			else if(value is sbyte)
+				w.Write((sbyte)value);
 			else
 				w.Write((bool)value);
 			return this;

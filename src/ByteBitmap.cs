@@ -39,19 +39,28 @@ namespace SerzTools
 			{
 				bytesPerPixel = 3;
 			}
-			if(width<0 || height<0 || (long)width*bytesPerPixel*height > data.Length)
+			int stride = (width*bytesPerPixel+3)/4*4;	//GDI+ starts each row on a 4-byte boundary
+			if(width<0 || height<0 || (long)stride*height > data.Length)
 			{
 				throw new ArgumentException("Image data is too small for the given width and height");
 			}
 			handle = GCHandle.Alloc(data,GCHandleType.Pinned);
-			IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(data,0);
-			if(pf==PixelFormat.Format32bppArgb || pf==PixelFormat.Format32bppRgb)
+			try
 			{
-				bitmap = new Bitmap(width,height,width*4,pf,ptr);
+				IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(data,0);
+				if(pf==PixelFormat.Format32bppArgb || pf==PixelFormat.Format32bppRgb)
+				{
+					bitmap = new Bitmap(width,height,width*4,pf,ptr);
+				}
+				if(pf==PixelFormat.Format24bppRgb)
+				{
+					bitmap = new Bitmap(width,height,stride,pf,ptr);
+				}
 			}
-			if(pf==PixelFormat.Format24bppRgb)
+			catch
 			{
-				bitmap = new Bitmap(width,height,width*3,pf,ptr);
+				handle.Free();
+				throw;
 			}
 		}
 

@@ -140,14 +140,19 @@ namespace SerzTools
 					data=dDSMipMap.DDSData;
 					break;
 			}
-			byte[] alpha = new byte[data.Length/4*3];
+			//rows padded to 4 bytes, as ByteBitmap reads them
+			int stride = (dDSMipMap.Width*3+3)/4*4;
+			byte[] alpha = new byte[stride*dDSMipMap.Height];
 			int x=0;
-			for(int i=0;i<alpha.Length;i+=3)
+			for(int y=0;y<dDSMipMap.Height;y++)
 			{
-				alpha[i]=data[x+3];
-				alpha[i+1]=data[x+3];
-				alpha[i+2]=data[x+3];
-				x+=4;
+				for(int i=y*stride;i<y*stride+dDSMipMap.Width*3;i+=3)
+				{
+					alpha[i]=data[x+3];
+					alpha[i+1]=data[x+3];
+					alpha[i+2]=data[x+3];
+					x+=4;
+				}
 			}
 			return alpha;
 		}
@@ -192,7 +197,7 @@ namespace SerzTools
 			br.ReadUInt32();
 			//depth is skipped
 			br.BaseStream.Seek(4,SeekOrigin.Current);
-			uint mipMapCount =(uint)br.ReadUInt32()+1;
+			uint mipMapCount =Math.Max((uint)br.ReadUInt32(),1);	//a file of one level may leave the count 0
 			if(mipMapCount<dDSMipMaps.Length)
 			{
 				throw new Exception("This file does not appear to have enough MipMaps to replace the data");
@@ -293,7 +298,7 @@ namespace SerzTools
 			bw.Write((uint)0x7C);	//124
 			
 			int extra = mipMaps.Length>1 ? 0x00020000 : 0;
-			bw.Write(mipMaps[0].Compression==DDSCompressFormat.DXT5 ? 0x00081009 | extra : 0x00081007 | extra);
+			bw.Write(mipMaps[0].Compression==DDSCompressFormat.DXT5 ? 0x0000100F | extra : 0x00081007 | extra);
 			bw.Write((uint)mipMaps[0].Height);
 			bw.Write((uint)mipMaps[0].Width);
 
@@ -313,7 +318,7 @@ namespace SerzTools
 			}
 			//empty depth
 			bw.Write((uint)0);
-			bw.Write((uint)(mipMaps.Length-1));
+			bw.Write((uint)mipMaps.Length);
 			//44 reserved bytes
 			bw.Write(new byte[44]);
 
@@ -385,42 +390,54 @@ namespace SerzTools
 		public void ImportImage(string path)
 		{
 			BinaryReader br = new BinaryReader(new FileStream(path,FileMode.Open,FileAccess.Read));
-			switch(Path.GetExtension(path).ToLower())
+			try
 			{
-				case ".dds":
-					ImportDDS(br, ddsMipMaps.ToArray());
-					break;
-				case ".tga":
-					break;
-				case ".tif":
-					break;
-				case ".tiff":
-					break;
-				case ".bmp":
-					break;
+				switch(Path.GetExtension(path).ToLower())
+				{
+					case ".dds":
+						ImportDDS(br, ddsMipMaps.ToArray());
+						break;
+					case ".tga":
+						break;
+					case ".tif":
+						break;
+					case ".tiff":
+						break;
+					case ".bmp":
+						break;
+				}
 			}
-			br.Close();
+			finally
+			{
+				br.Close();
+			}
 		}
 
 		public void ExportImage(string path)
 		{
 			BinaryWriter bw = new BinaryWriter(new FileStream(path,FileMode.Create,FileAccess.Write));
-			switch(Path.GetExtension(path).ToLower())
+			try
 			{
-				case ".dds":
-					WriteDDS(bw, ddsMipMaps.ToArray());
-					break;
-				case ".tga":
-					WriteTGA(bw, ddsMipMaps[0]);
-					break;
-				case ".tif":
-					break;
-				case ".tiff":
-					break;
-				case ".bmp":
-					break;
+				switch(Path.GetExtension(path).ToLower())
+				{
+					case ".dds":
+						WriteDDS(bw, ddsMipMaps.ToArray());
+						break;
+					case ".tga":
+						WriteTGA(bw, ddsMipMaps[0]);
+						break;
+					case ".tif":
+						break;
+					case ".tiff":
+						break;
+					case ".bmp":
+						break;
+				}
 			}
-			bw.Close();
+			finally
+			{
+				bw.Close();
+			}
 		}
 	}
 }

@@ -69,6 +69,11 @@ namespace SerzTools.Tests
 			DDSLoader dxt3 = Load(SerzFile.Texture("HC_IMAGE_FORMAT_COMPRESSED_EXPL_ALPHA", (4, 4, GreenAlphaBlock)));
 			Assert.Equal(Color.FromArgb(255, 136, 136, 136), dxt3.GetImageAlpha(dxt3.DDSMipMaps[0]).Bitmap.GetPixel(2, 1));
 
+			// rows of 2 grey pixels, 6 bytes, which the bitmap needs padded to 8; libgdiplus reads
+			// the pixels after the first of a row at 4 bytes each, so only a row's first is checked
+			DDSLoader cola = Load(SerzFile.Texture("HC_IMAGE_FORMAT_COLA8888", (2, 2, Cola2x2)));
+			Assert.Equal(Color.FromArgb(255, 50, 50, 50), cola.GetImageAlpha(cola.DDSMipMaps[0]).Bitmap.GetPixel(0, 1));
+
 			DDSLoader dxt1 = Load(Dxt1());
 			Assert.Throws<ArgumentNullException>(() => dxt1.GetImageAlpha(dxt1.DDSMipMaps[0]));
 		}

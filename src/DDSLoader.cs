@@ -112,9 +112,9 @@ namespace SerzTools
 			switch(dDSMipMap.Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED:
-					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT1,data,(int)dDSMipMap.Width,(int)dDSMipMap.Height);
+					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT1,data,dDSMipMap.Width,dDSMipMap.Height);
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED_EXPL_ALPHA:
-					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,(int)dDSMipMap.Width,(int)dDSMipMap.Height);
+					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,dDSMipMap.Width,dDSMipMap.Height);
 				case DDSFormat.HC_IMAGE_FORMAT_COL888:
 				case DDSFormat.HC_IMAGE_FORMAT_COLA8888:
 					return dDSMipMap.DDSData;
@@ -134,7 +134,7 @@ namespace SerzTools
 			switch(dDSMipMap.Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED_EXPL_ALPHA:
-					data=DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,(int)dDSMipMap.Width,(int)dDSMipMap.Height);
+					data=DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,dDSMipMap.Width,dDSMipMap.Height);
 					break;
 				case DDSFormat.HC_IMAGE_FORMAT_COLA8888:
 					data=dDSMipMap.DDSData;
@@ -175,29 +175,29 @@ namespace SerzTools
 
 		private bool ImportDDS(BinaryReader br, DDSMipMap[] dDSMipMaps)
 		{
-			uint dw=(uint)br.ReadUInt32();
+			uint dw=br.ReadUInt32();
 			if(dw!=0x20534444)
 			{
 				throw new Exception("This file does not appear to be a DDS file");
 			}
 			br.ReadUInt32();
-			uint dwFlags=(uint)br.ReadUInt32();
+			uint dwFlags=br.ReadUInt32();
 			if(dDSMipMaps.Length>1 && (dwFlags & 0x00020000) == 0)
 			{
 				throw new Exception("You must import a DDS with MipMaps to replace data");
 			}
-			if(dDSMipMaps[0].Height!=(uint)br.ReadInt32())
+			if(dDSMipMaps[0].Height!=br.ReadInt32())
 			{
 				throw new Exception("This file does not appear to be the right height");
 			}
-			if(dDSMipMaps[0].Width!=(uint)br.ReadInt32())
+			if(dDSMipMaps[0].Width!=br.ReadInt32())
 			{
 				throw new Exception("This file does not appear to be the right width");
 			}
 			br.ReadUInt32();
 			//depth is skipped
 			br.BaseStream.Seek(4,SeekOrigin.Current);
-			uint mipMapCount =Math.Max((uint)br.ReadUInt32(),1);	//a file of one level may leave the count 0
+			uint mipMapCount =Math.Max(br.ReadUInt32(),1);	//a file of one level may leave the count 0
 			if(mipMapCount<dDSMipMaps.Length)
 			{
 				throw new Exception("This file does not appear to have enough MipMaps to replace the data");
@@ -206,12 +206,12 @@ namespace SerzTools
 			//Skip reserved bytes
 			br.BaseStream.Seek(44,SeekOrigin.Current);
 			//Now lets start reading in pixel format
-			dw=(uint)br.ReadUInt32();
+			dw=br.ReadUInt32();
 			if(dw!=32)
 			{
 				throw new Exception("Error reading header at offset: " + br.BaseStream.Position.ToString());
 			}
-			uint dwFlags2=(uint)br.ReadUInt32();
+			uint dwFlags2=br.ReadUInt32();
 			switch(dDSMipMaps[0].Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED:
@@ -219,7 +219,7 @@ namespace SerzTools
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved with DXT1 compression");
 					}
-					dw=(uint)br.ReadUInt32();
+					dw=br.ReadUInt32();
 					if(dw!=0x31545844) //DXT1
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved with DXT1 compression");
@@ -231,7 +231,7 @@ namespace SerzTools
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved with DXT3 (Explicit Alpha) compression");
 					}
-					dw=(uint)br.ReadUInt32();
+					dw=br.ReadUInt32();
 					if(dw!=0x33545844) //DXT3
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved with DXT3 (Explicit Alpha) compression");
@@ -244,7 +244,7 @@ namespace SerzTools
 						throw new Exception("This file does not appear to be the correct format. File must be saved 32bit RGB uncompressed");
 					}
 					br.BaseStream.Seek(4,SeekOrigin.Current);//fourcc skipped
-					dw=(uint)br.ReadUInt32();
+					dw=br.ReadUInt32();
 					if(dw!=32)
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved 32bit RGB uncompressed");
@@ -256,7 +256,7 @@ namespace SerzTools
 						throw new Exception("This file does not appear to be the correct format. File must be saved 32bit ARGB uncompressed");
 					}
 					br.BaseStream.Seek(4,SeekOrigin.Current);//fourcc skipped
-					dw=(uint)br.ReadUInt32();
+					dw=br.ReadUInt32();
 					if(dw!=32)
 					{
 						throw new Exception("This file does not appear to be the correct format. File must be saved 32bit ARGB uncompressed");
@@ -339,14 +339,14 @@ namespace SerzTools
 					bw.Write((uint)0);
 					break;
 				case DDSFormat.HC_IMAGE_FORMAT_COL888:
-					bw.Write((uint)0x00000040 | (uint)0x01);
+					bw.Write((uint)0x00000040 | 0x01);
 					//4 skipped bytes for fourcc
 					bw.Write((uint)0);
 					//RGB bites
 					bw.Write((uint)32);
 					break;
 				case DDSFormat.HC_IMAGE_FORMAT_COLA8888:
-					bw.Write((uint)0x00000040 | (uint)0x00000001);
+					bw.Write((uint)0x00000040 | 0x00000001);
 					//4 skipped bytes for fourcc
 					bw.Write((uint)0);
 					//RGB bites

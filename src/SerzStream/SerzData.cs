@@ -250,15 +250,15 @@ namespace SerzTools.SerzStream
 			}
 			else if(cDeltaStrings[de_typeIndex]=="sUInt32" || cDeltaStrings[de_typeIndex]=="sInt32" || cDeltaStrings[de_typeIndex]=="sFloat32")
 			{
-				elementdata=(uint)br.ReadUInt32();
+				elementdata=br.ReadUInt32();
 			}
 			else if(cDeltaStrings[de_typeIndex]=="sUInt16" || cDeltaStrings[de_typeIndex]=="sInt16")
 			{
-				elementdata=(uint)br.ReadUInt16();
+				elementdata=br.ReadUInt16();
 			}
 			else if(cDeltaStrings[de_typeIndex]=="bool" || cDeltaStrings[de_typeIndex]=="sUInt8" || cDeltaStrings[de_typeIndex]=="sInt8")
 			{
-				elementdata=(uint)br.ReadByte();
+				elementdata=br.ReadByte();
 			}
 			return elementdata;
 		}

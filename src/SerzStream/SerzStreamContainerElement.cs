@@ -152,7 +152,7 @@ namespace SerzTools.SerzStream
                         case "sUInt16":
                             return typeof(UInt16);
                         case "bool":
-                            return (typeof(bool));
+                            return typeof(bool);
                     }
                 }
             }
@@ -181,11 +181,11 @@ namespace SerzTools.SerzStream
                         case "sUInt32":
                             return ((SerzStreamDataElement)children[i]).Data;
                         case "sUInt16":
-                            return ((UInt16)((SerzStreamDataElement)children[i]).Data);
+                            return (UInt16)((SerzStreamDataElement)children[i]).Data;
                         case "bool":
                             // A bool is true only when Data is exactly 1, so any other nonzero
                             // value reads as false.
-                            return (((SerzStreamDataElement)children[i]).Data == 1);
+                            return ((SerzStreamDataElement)children[i]).Data == 1;
                     }
                 }
             }
@@ -205,7 +205,7 @@ namespace SerzTools.SerzStream
             SerzStreamContainerElement prevContainer = rContainer;
             // Each path segment goes one level deeper and takes the first child container with
             // that name. For example, "A\\B" finds A under this node, then B under A.
-            string[] ps = (p).Split(new char[] { '\\' });
+            string[] ps = p.Split(new char[] { '\\' });
             for (int i = 0; i < ps.Length; i++)
             {
                 prevContainer = rContainer;
@@ -213,7 +213,7 @@ namespace SerzTools.SerzStream
                 {
                     if (rContainer.children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)rContainer.children[j]).Name == ps[i])
                     {
-                        rContainer = ((SerzStreamContainerElement)rContainer.children[j]);
+                        rContainer = (SerzStreamContainerElement)rContainer.children[j];
                         break;
                     }
 
@@ -250,7 +250,7 @@ namespace SerzTools.SerzStream
                 {
                     if (children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)children[j]).Name == p)
                     {
-                        stack[s] = ((SerzStreamContainerElement)children[j]);
+                        stack[s] = (SerzStreamContainerElement)children[j];
                         s++;
                     }
                 }

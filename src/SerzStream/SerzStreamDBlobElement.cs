@@ -92,7 +92,7 @@ namespace SerzTools.SerzStream
 
             // The size attribute is the byte count, not the hex length. Data must not be null here
             // or in SaveData.
-            output.Append("<d:blob d:size=\"" + (data.Length) + "\">");
+            output.Append("<d:blob d:size=\"" + data.Length + "\">");
             output.Append(getDataAscii());
             output.Append("</d:blob>" + Environment.NewLine);
             return output.ToString();
@@ -120,7 +120,7 @@ namespace SerzTools.SerzStream
             }
 
             //3. Write the size of this data.
-            bw.Write((UInt32)(Data.Length));
+            bw.Write((UInt32)Data.Length);
 
             //4. Write the data.
             bw.Write(Data);

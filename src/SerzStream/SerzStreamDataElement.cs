@@ -75,7 +75,7 @@ namespace SerzTools.SerzStream
 			else
 			{
 				bw.Write((byte)0xFF);
-				bw.Write((byte)(byte)SerzStreamElementType.DataElement);
+				bw.Write((byte)SerzStreamElementType.DataElement);
 				WriteString(ref bw, usedStringIndexes, nameStringIndex);
 				WriteString(ref bw, usedStringIndexes, dataStringIndex);
 				usedElementIndexes.Add(index);

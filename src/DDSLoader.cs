@@ -49,14 +49,13 @@ namespace SerzTools
 			SerzStreamContainerElement[] mipContainers = sce.GetChildContainers("cHcImageDx");
 			foreach(SerzStreamContainerElement mip in mipContainers)
 			{
-				sce = mip;
 				DDSMipMap mipMap = new DDSMipMap();
 
-				mipMap.SetFormat((string)sce.GetDataElement("Format"));
-				mipMap.IsSwizzled=(bool)sce.GetDataElement("IsSwizzled");
-				mipMap.Width = (ushort)sce.GetDataElement("Width");
-				mipMap.Height = (ushort)sce.GetDataElement("Height");
-				mipMap.DDSData = sce.GetDataBlob();
+				mipMap.SetFormat((string)mip.GetDataElement("Format"));
+				mipMap.IsSwizzled=(bool)mip.GetDataElement("IsSwizzled");
+				mipMap.Width = (ushort)mip.GetDataElement("Width");
+				mipMap.Height = (ushort)mip.GetDataElement("Height");
+				mipMap.DDSData = mip.GetDataBlob();
 				
 				ddsMipMaps.Add(mipMap);
 			}
@@ -69,9 +68,7 @@ namespace SerzTools
 				throw new ObjectDisposedException(ToString());
 
 
-			byte[] mmStream = CreateAlphaBitmapStream(mipMap);
-			ByteBitmap imgBmp = new ByteBitmap(mmStream,mipMap.Width,mipMap.Height,PixelFormat.Format24bppRgb,false);
-			return imgBmp;
+			return new ByteBitmap(CreateAlphaBitmapStream(mipMap),mipMap.Width,mipMap.Height,PixelFormat.Format24bppRgb,false);
 		}
 
 		/// <summary>
@@ -285,8 +282,7 @@ namespace SerzTools
 			for(int i=0;i<dDSMipMaps.Length;i++)
 			{
 				dDSMipMaps[i].DDSData = br.ReadBytes(dDSMipMaps[i].DDSData.Length);
-				sce = mipContainers[i];
-				sce.SetDataBlob(dDSMipMaps[i].DDSData);
+				mipContainers[i].SetDataBlob(dDSMipMaps[i].DDSData);
 			}
 
 			return true;

@@ -130,13 +130,11 @@ namespace SerzTools.SerzStream
 								break;
 							case (byte)SerzStreamElementType.OpenElement:
 								{
-									int flag=0;
 									int nameStringIndex=addStringToList(ref br);
 									addContainerElementToList(bt,(short)nameStringIndex);
-									flag = br.ReadInt32();
+									int flag = br.ReadInt32();
 									br.ReadInt32();
-									SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,nameStringIndex,flag);//We have an opening container element, create an object and make child elements
-									curParent = tmp;
+									curParent = new SerzStreamContainerElement(curParent,nameStringIndex,flag);//We have an opening container element, create an object and make child elements
 									curParent.Level = level;
 									level++;
 
@@ -193,11 +191,9 @@ namespace SerzTools.SerzStream
 								break;
 							case SerzStreamElementType.OpenElement:
 								{
-									int flag=0;
-									flag =br.ReadInt32();
+									int flag = br.ReadInt32();
 									br.ReadInt32();
-									SerzStreamContainerElement tmp = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),flag);//We have an opening container element, create an object and make child elements
-									curParent = tmp;
+									curParent = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),flag);//We have an opening container element, create an object and make child elements
 									curParent.Level = level;
 									level++;
 								}
@@ -362,8 +358,7 @@ namespace SerzTools.SerzStream
 			rtb.ScrollBars = RichTextBoxScrollBars.Both;
 			rtb.WordWrap=false;
 			form.Controls.Add(rtb);
-			string xml = ToString();
-			rtb.Text=xml;
+			rtb.Text=ToString();
 			form.ShowDialog();
 
 		}

@@ -27,7 +27,7 @@ namespace SerzTools.SerzStream
         private string getDataAscii()
         {
             StringBuilder formatted = new StringBuilder(data.Length * 2);
-            string tempString, outString;
+            string tempString;
             int maxLoops = 0;
 
             for (int i = 0; i < data.Length; i++)
@@ -75,9 +75,7 @@ namespace SerzTools.SerzStream
                 maxLoops++;
 
             }
-            outString = formatted.ToString();
-
-            return outString;
+            return formatted.ToString();
         }
 
         public override string GetXMLData()

@@ -66,8 +66,7 @@ namespace SerzTools.SerzStream
 
 		public override void SaveData(ref BinaryWriter bw, List<int> usedStringIndexes, List<int> usedElementIndexes)
 		{
-			List<string> binElements = ParentStream.binElements;
-			int index = binElements.IndexOf(((byte)SerzStreamElementType.DataElement).ToString() + ':' + nameStringIndex.ToString() + ':' + dataStringIndex.ToString());
+			int index = ParentStream.binElements.IndexOf(((byte)SerzStreamElementType.DataElement).ToString() + ':' + nameStringIndex.ToString() + ':' + dataStringIndex.ToString());
 			if(usedElementIndexes.Contains(index))
 			{
 				bw.Write((byte)index);

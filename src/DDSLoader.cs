@@ -99,51 +99,51 @@ namespace SerzTools
 			return GetImage(ddsMipMaps[mipMapIndex],alpha);
 		}
 
-		private byte[] CreateBitmapStream(DDSMipMap dDSMipMap)
+		private byte[] CreateBitmapStream(DDSMipMap mipMap)
 		{
 			if(isDisposed)
 				throw new ObjectDisposedException(ToString());
 
-			byte[] data = dDSMipMap.DDSData;
+			byte[] data = mipMap.DDSData;
 
-			switch(dDSMipMap.Format)
+			switch(mipMap.Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED:
-					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT1,data,dDSMipMap.Width,dDSMipMap.Height);
+					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT1,data,mipMap.Width,mipMap.Height);
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED_EXPL_ALPHA:
-					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,dDSMipMap.Width,dDSMipMap.Height);
+					return DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,mipMap.Width,mipMap.Height);
 				case DDSFormat.HC_IMAGE_FORMAT_COL888:
 				case DDSFormat.HC_IMAGE_FORMAT_COLA8888:
-					return dDSMipMap.DDSData;
+					return mipMap.DDSData;
 				default:
 					return null;
 			}
 		}
 
-		private byte[] CreateAlphaBitmapStream(DDSMipMap dDSMipMap)
+		private byte[] CreateAlphaBitmapStream(DDSMipMap mipMap)
 		{
-			if(!dDSMipMap.HasAlpha)
+			if(!mipMap.HasAlpha)
 				return null;
 			if(isDisposed)
 				throw new ObjectDisposedException(ToString());
 
-			byte[] data = dDSMipMap.DDSData;
-			switch(dDSMipMap.Format)
+			byte[] data = mipMap.DDSData;
+			switch(mipMap.Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED_EXPL_ALPHA:
-					data=DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,dDSMipMap.Width,dDSMipMap.Height);
+					data=DDSCompression.DecompressDDS(DDSCompressFormat.DXT3,data,mipMap.Width,mipMap.Height);
 					break;
 				case DDSFormat.HC_IMAGE_FORMAT_COLA8888:
-					data=dDSMipMap.DDSData;
+					data=mipMap.DDSData;
 					break;
 			}
 			//rows padded to 4 bytes, as ByteBitmap reads them
-			int stride = (dDSMipMap.Width*3+3)/4*4;
-			byte[] alpha = new byte[stride*dDSMipMap.Height];
+			int stride = (mipMap.Width*3+3)/4*4;
+			byte[] alpha = new byte[stride*mipMap.Height];
 			int x=0;
-			for(int y=0;y<dDSMipMap.Height;y++)
+			for(int y=0;y<mipMap.Height;y++)
 			{
-				for(int i=y*stride;i<y*stride+dDSMipMap.Width*3;i+=3)
+				for(int i=y*stride;i<y*stride+mipMap.Width*3;i+=3)
 				{
 					alpha[i]=data[x+3];
 					alpha[i+1]=data[x+3];
@@ -170,7 +170,7 @@ namespace SerzTools
 			bw.Write(CreateBitmapStream(mipMap));
 		}
 
-		private bool ImportDDS(BinaryReader br, DDSMipMap[] dDSMipMaps)
+		private bool ImportDDS(BinaryReader br, DDSMipMap[] mipMaps)
 		{
 			uint dw=br.ReadUInt32();
 			if(dw!=0x20534444)
@@ -179,15 +179,15 @@ namespace SerzTools
 			}
 			br.ReadUInt32();
 			uint dwFlags=br.ReadUInt32();
-			if(dDSMipMaps.Length>1 && (dwFlags & 0x00020000) == 0)
+			if(mipMaps.Length>1 && (dwFlags & 0x00020000) == 0)
 			{
 				throw new Exception("You must import a DDS with MipMaps to replace data");
 			}
-			if(dDSMipMaps[0].Height!=br.ReadInt32())
+			if(mipMaps[0].Height!=br.ReadInt32())
 			{
 				throw new Exception("This file does not appear to be the right height");
 			}
-			if(dDSMipMaps[0].Width!=br.ReadInt32())
+			if(mipMaps[0].Width!=br.ReadInt32())
 			{
 				throw new Exception("This file does not appear to be the right width");
 			}
@@ -195,7 +195,7 @@ namespace SerzTools
 			//depth is skipped
 			br.BaseStream.Seek(4,SeekOrigin.Current);
 			uint mipMapCount =Math.Max(br.ReadUInt32(),1);	//a file of one level may leave the count 0
-			if(mipMapCount<dDSMipMaps.Length)
+			if(mipMapCount<mipMaps.Length)
 			{
 				throw new Exception("This file does not appear to have enough MipMaps to replace the data");
 			}
@@ -209,7 +209,7 @@ namespace SerzTools
 				throw new Exception("Error reading header at offset: " + br.BaseStream.Position.ToString());
 			}
 			uint dwFlags2=br.ReadUInt32();
-			switch(dDSMipMaps[0].Format)
+			switch(mipMaps[0].Format)
 			{
 				case DDSFormat.HC_IMAGE_FORMAT_COMPRESSED:
 					if((dwFlags2 & 0x00000004)==0)	//Yes, this is supposed to be flags, this serves to indicate if the file contains a fourcc value
@@ -279,10 +279,10 @@ namespace SerzTools
 			}
 
 			SerzStreamContainerElement[] mipContainers = sce.GetChildContainers("cHcImageDx");
-			for(int i=0;i<dDSMipMaps.Length;i++)
+			for(int i=0;i<mipMaps.Length;i++)
 			{
-				dDSMipMaps[i].DDSData = br.ReadBytes(dDSMipMaps[i].DDSData.Length);
-				mipContainers[i].SetDataBlob(dDSMipMaps[i].DDSData);
+				mipMaps[i].DDSData = br.ReadBytes(mipMaps[i].DDSData.Length);
+				mipContainers[i].SetDataBlob(mipMaps[i].DDSData);
 			}
 
 			return true;

@@ -24,11 +24,11 @@ namespace SerzTools.SerzStream
             this.data = data;
         }
 
-        private string getDataAscii()
+        private string getDataHex()
         {
             StringBuilder formatted = new StringBuilder(data.Length * 2);
             string tempString;
-            int maxLoops = 0;
+            int groupsOnLine = 0;
 
             for (int i = 0; i < data.Length; i++)
             {
@@ -56,10 +56,10 @@ namespace SerzTools.SerzStream
             formatted = new StringBuilder(tempString.Length + ((tempString.Length / 16)));
             for (int i = 0; i < tempString.Length; i += 16)
             {
-                if (maxLoops == 4)
+                if (groupsOnLine == 4)
                 {
                     formatted.Append(Environment.NewLine);
-                    maxLoops = 0;
+                    groupsOnLine = 0;
                 }
                 // Only a group with more characters after it gets a trailing space. The last
                 // group, including an exact 16-character one, gets none.
@@ -72,7 +72,7 @@ namespace SerzTools.SerzStream
                 {
                     formatted.Append(tempString.Substring(i, tempString.Length - i));
                 }
-                maxLoops++;
+                groupsOnLine++;
 
             }
             return formatted.ToString();
@@ -91,7 +91,7 @@ namespace SerzTools.SerzStream
             // The size attribute is the byte count, not the hex length. Data must not be null here
             // or in SaveData.
             output.Append("<d:blob d:size=\"" + data.Length + "\">");
-            output.Append(getDataAscii());
+            output.Append(getDataHex());
             output.Append("</d:blob>" + Environment.NewLine);
             return output.ToString();
         }

@@ -132,9 +132,9 @@ namespace SerzTools.SerzStream
 								{
 									int nameStringIndex=addStringToList(ref br);
 									addContainerElementToList(bt,(short)nameStringIndex);
-									int flag = br.ReadInt32();
+									int id = br.ReadInt32();
 									br.ReadInt32();
-									curParent = new SerzStreamContainerElement(curParent,nameStringIndex,flag);//We have an opening container element, create an object and make child elements
+									curParent = new SerzStreamContainerElement(curParent,nameStringIndex,id);//We have an opening container element, create an object and make child elements
 									curParent.Level = level;
 									level++;
 
@@ -153,8 +153,8 @@ namespace SerzTools.SerzStream
 									int nameStringIndex = addStringToList(ref br);
 									int typeStringIndex = addStringToList(ref br);
 									uint elementdata = getElementData(ref br,typeStringIndex);
-									SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
-									tmp.Level = level;
+									SerzStreamDataElement se = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
+									se.Level = level;
 									addDataElementToList(bt,(short)nameStringIndex,(short)typeStringIndex);
 								}
 								break;
@@ -191,9 +191,9 @@ namespace SerzTools.SerzStream
 								break;
 							case SerzStreamElementType.OpenElement:
 								{
-									int flag = br.ReadInt32();
+									int id = br.ReadInt32();
 									br.ReadInt32();
-									curParent = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),flag);//We have an opening container element, create an object and make child elements
+									curParent = new SerzStreamContainerElement(curParent,Convert.ToInt16(elements[1]),id);//We have an opening container element, create an object and make child elements
 									curParent.Level = level;
 									level++;
 								}
@@ -210,8 +210,8 @@ namespace SerzTools.SerzStream
 									int nameStringIndex = Convert.ToInt16(elements[1]);
 									int typeStringIndex = Convert.ToInt16(elements[2]);
 									uint elementdata = getElementData(ref br,typeStringIndex);
-									SerzStreamDataElement tmp = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
-									tmp.Level = level;
+									SerzStreamDataElement se = new SerzStreamDataElement(curParent,nameStringIndex,typeStringIndex,elementdata);
+									se.Level = level;
 								}
 								break;
 							default:
@@ -235,24 +235,24 @@ namespace SerzTools.SerzStream
 		/// Get the element data based on the type
 		/// </summary>
 		/// <param name="br"></param>
-		/// <param name="de_typeIndex"></param>
+		/// <param name="typeStringIndex"></param>
 		/// <returns></returns>
-		private uint getElementData(ref BinaryReader br, int de_typeIndex)
+		private uint getElementData(ref BinaryReader br, int typeStringIndex)
 		{
 			uint elementdata = 0;
-			if(cDeltaStrings[de_typeIndex]=="cDeltaString")
+			if(cDeltaStrings[typeStringIndex]=="cDeltaString")
 			{
 				elementdata=(uint)addStringToList(ref br);
 			}
-			else if(cDeltaStrings[de_typeIndex]=="sUInt32" || cDeltaStrings[de_typeIndex]=="sInt32" || cDeltaStrings[de_typeIndex]=="sFloat32")
+			else if(cDeltaStrings[typeStringIndex]=="sUInt32" || cDeltaStrings[typeStringIndex]=="sInt32" || cDeltaStrings[typeStringIndex]=="sFloat32")
 			{
 				elementdata=br.ReadUInt32();
 			}
-			else if(cDeltaStrings[de_typeIndex]=="sUInt16" || cDeltaStrings[de_typeIndex]=="sInt16")
+			else if(cDeltaStrings[typeStringIndex]=="sUInt16" || cDeltaStrings[typeStringIndex]=="sInt16")
 			{
 				elementdata=br.ReadUInt16();
 			}
-			else if(cDeltaStrings[de_typeIndex]=="bool" || cDeltaStrings[de_typeIndex]=="sUInt8" || cDeltaStrings[de_typeIndex]=="sInt8")
+			else if(cDeltaStrings[typeStringIndex]=="bool" || cDeltaStrings[typeStringIndex]=="sUInt8" || cDeltaStrings[typeStringIndex]=="sInt8")
 			{
 				elementdata=br.ReadByte();
 			}
@@ -366,35 +366,35 @@ namespace SerzTools.SerzStream
 		#endregion
 		#region Internal Functions
 
-		internal SerzStreamContainerElement GetContainer(string p)
+		internal SerzStreamContainerElement GetContainer(string path)
 		{
-			SerzStreamContainerElement tmp = baseElement;
-			SerzStreamContainerElement newtmp = tmp;
+			SerzStreamContainerElement container = baseElement;
+			SerzStreamContainerElement prevContainer = container;
 
-			string[] folders = p.Split('\\');
+			string[] folders = path.Split('\\');
 			int i=0;
 			while(i<folders.Length)
 			{
-				newtmp = tmp;
-				for(int j=0;j<tmp.Children.Count;j++)
+				prevContainer = container;
+				for(int j=0;j<container.Children.Count;j++)
 				{
-					if(tmp.Children[j] is SerzStreamContainerElement)
+					if(container.Children[j] is SerzStreamContainerElement)
 					{
-						if(((SerzStreamContainerElement)tmp.Children[j]).Name==folders[i])
+						if(((SerzStreamContainerElement)container.Children[j]).Name==folders[i])
 						{
-							tmp=(SerzStreamContainerElement)tmp.Children[j];
+							container=(SerzStreamContainerElement)container.Children[j];
 							i++;
 							break;
 						}
 					}
 				}
-				if(tmp == newtmp)
+				if(container == prevContainer)
 				{
 					//couldnt find it
 					return null;
 				}
 			}
-			return tmp;
+			return container;
 		}
 		#endregion
 		public void SaveFile(string fileName)

@@ -135,13 +135,13 @@ namespace SerzTools.SerzStream
         /// This function iterates through all of the CDataElements within this container
         /// and returns the Type for the first one that matches the name provided.
         /// </summary>
-        /// <param name="p">The name of the CData child to search for.</param>
+        /// <param name="name">The name of the CData child to search for.</param>
         /// <returns></returns>
-        internal Type GetCDataType(string p)
+        internal Type GetCDataType(string name)
         {
             for (int i = 0; i < children.Count; i++)
             {
-                if (children[i] is SerzStreamDataElement && ((SerzStreamDataElement)children[i]).Name == p)
+                if (children[i] is SerzStreamDataElement && ((SerzStreamDataElement)children[i]).Name == name)
                 {
                     switch (ParentStream.cDeltaStrings[((SerzStreamDataElement)children[i]).DataStringIndex])
                     {
@@ -164,13 +164,13 @@ namespace SerzTools.SerzStream
         /// This function iterates through all of the CDataElements within this container
         /// working out the appropriate data from the element that matches the name provided.
         /// </summary>
-        /// <param name="p">The name of the CData child to search for.</param>
+        /// <param name="name">The name of the CData child to search for.</param>
         /// <returns></returns>
-        internal object GetDataElement(string p)
+        internal object GetDataElement(string name)
         {
             for (int i = 0; i < children.Count; i++)
             {
-                if (children[i] is SerzStreamDataElement && ((SerzStreamDataElement)children[i]).Name == p)
+                if (children[i] is SerzStreamDataElement && ((SerzStreamDataElement)children[i]).Name == name)
                 {
                     switch (ParentStream.cDeltaStrings[((SerzStreamDataElement)children[i]).DataStringIndex])
                     {
@@ -197,21 +197,21 @@ namespace SerzTools.SerzStream
         /// <summary>
         /// This method takes a string split by '\' and returns the identified child by name.
         /// </summary>
-        /// <param name="p"></param>
+        /// <param name="path"></param>
         /// <returns></returns>
-        internal SerzStreamContainerElement GetChildContainer(string p)
+        internal SerzStreamContainerElement GetChildContainer(string path)
         {
             SerzStreamContainerElement rContainer = this;
             SerzStreamContainerElement prevContainer = rContainer;
             // Each path segment goes one level deeper and takes the first child container with
             // that name. For example, "A\\B" finds A under this node, then B under A.
-            string[] ps = p.Split(new char[] { '\\' });
-            for (int i = 0; i < ps.Length; i++)
+            string[] folders = path.Split(new char[] { '\\' });
+            for (int i = 0; i < folders.Length; i++)
             {
                 prevContainer = rContainer;
                 for (int j = 0; j < rContainer.children.Count; j++)
                 {
-                    if (rContainer.children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)rContainer.children[j]).Name == ps[i])
+                    if (rContainer.children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)rContainer.children[j]).Name == folders[i])
                     {
                         rContainer = (SerzStreamContainerElement)rContainer.children[j];
                         break;
@@ -230,31 +230,31 @@ namespace SerzTools.SerzStream
             return rContainer;
         }
 
-        internal SerzStreamContainerElement[] GetChildContainers(string p)
+        internal SerzStreamContainerElement[] GetChildContainers(string name)
         {
             // Matching children are counted first so the array can be sized exactly. The second
             // pass fills it in child order.
-            int s = 0;
+            int count = 0;
             for (int j = 0; j < children.Count; j++)
             {
-                if (children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)children[j]).Name == p)
+                if (children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)children[j]).Name == name)
                 {
-                    s++;
+                    count++;
                 }
             }
-            if (s > 0)
+            if (count > 0)
             {
-                SerzStreamContainerElement[] stack = new SerzStreamContainerElement[s];
-                s = 0;
+                SerzStreamContainerElement[] containers = new SerzStreamContainerElement[count];
+                count = 0;
                 for (int j = 0; j < children.Count; j++)
                 {
-                    if (children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)children[j]).Name == p)
+                    if (children[j] is SerzStreamContainerElement && ((SerzStreamContainerElement)children[j]).Name == name)
                     {
-                        stack[s] = (SerzStreamContainerElement)children[j];
-                        s++;
+                        containers[count] = (SerzStreamContainerElement)children[j];
+                        count++;
                     }
                 }
-                return stack;
+                return containers;
             }
 
             //No child container with this name exists.
@@ -339,7 +339,7 @@ namespace SerzTools.SerzStream
             return;
         }
 
-        internal void SetDataBlob(byte[] p)
+        internal void SetDataBlob(byte[] data)
         {
             // Every blob child is replaced, not just the first. If there is no blob child, nothing
             // happens.
@@ -347,7 +347,7 @@ namespace SerzTools.SerzStream
             {
                 if (children[j] is SerzStreamDBlobElement)
                 {
-                    ((SerzStreamDBlobElement)children[j]).Data = p;
+                    ((SerzStreamDBlobElement)children[j]).Data = data;
                 }
 
             }

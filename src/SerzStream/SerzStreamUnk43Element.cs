@@ -24,7 +24,8 @@ namespace SerzTools.SerzStream
         }
 
         public override string GetXMLData()
-        {return "";
+        {
+            return "";
         }
 
         /// <summary>
